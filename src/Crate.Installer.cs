@@ -25,6 +25,8 @@ internal static class Program
 
     // The app zip can be given on the command line instead of being downloaded.
     public static string LocalZip;
+    // The downloads can come from another site: its URL followed by each file's name.
+    public static string Mirror;
 
     [STAThread]
     static int Main(string[] a)
@@ -41,6 +43,7 @@ internal static class Program
             else if (a[i] == "--dir" && i + 1 < a.Length) Root = a[++i];
             else if (a[i] == "--shot" && i + 1 < a.Length) shot = a[++i];
             else if (a[i] == "--zip" && i + 1 < a.Length) LocalZip = a[++i];
+            else if (a[i] == "--mirror" && i + 1 < a.Length) Mirror = a[++i];
         }
 
         if (quiet)
@@ -127,6 +130,7 @@ internal static class Program
 
     static void Download(string url, string to)
     {
+        if (Mirror != null) url = Mirror + url.Substring(url.LastIndexOf('/') + 1);
         using (var wc = new WebClient())
         {
             wc.Headers.Add("User-Agent", "CrateInstaller/1.0");
