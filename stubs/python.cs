@@ -14,7 +14,7 @@ static class Python
         var psi = new ProcessStartInfo("python3", string.Join(" ", a.Select(x => "\"" + x.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"")));
         psi.UseShellExecute = false;
         psi.EnvironmentVariables["PYTHONPATH"] = string.Join(":", Directory.GetFiles(home, "python*._pth")
-            .SelectMany(File.ReadAllLines).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("#") && l != "import site")
+            .SelectMany(File.ReadAllLines).Where(l => l != "import site")
             .Select(l => Path.GetFullPath(Path.Combine(home, l.Replace('\\', '/')))));
         psi.EnvironmentVariables["PIP_TARGET"] = Path.Combine(home, "Lib", "site-packages");
         using (var p = Process.Start(psi))

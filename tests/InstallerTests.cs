@@ -11,7 +11,6 @@ using Xunit;
 public class Site : IDisposable
 {
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "crate-" + Guid.NewGuid().ToString("N"));
-    public string Mirror { get { return new Uri(Path.Combine(Dir, "site") + "/").AbsoluteUri; } }
     public string Root { get { return Path.Combine(Dir, "inst"); } }
     public readonly int Exit;
     public readonly string Out;
@@ -20,7 +19,15 @@ public class Site : IDisposable
     {
         string stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs"));
         Assert.True(InstallerTests.Start("python3", "\"" + Path.Combine(stubs, "mirror.py") + "\" \"" + Path.Combine(Dir, "site") + "\"", out Out) == 0, Out);
-        Exit = Setup("--quiet --no-shortcuts --dir \"" + Root + "\" --mirror " + Mirror, out Out);
+        Exit = Setup("--quiet --no-shortcuts --dir \"" + Root + "\" --mirror " + Url("site"), out Out);
+    }
+
+    // A folder of the test's as a file:// mirror.
+    public string Url(string folder)
+    {
+        string d = Path.Combine(Dir, folder);
+        Directory.CreateDirectory(d);
+        return new Uri(d + "/").AbsoluteUri;
     }
 
     public int Setup(string args, out string output)
@@ -90,8 +97,7 @@ public class InstallerTests : IClassFixture<Site>
     [Fact]
     public void ReinstallKeepsPythonTakesTheGivenZipInsideTheAppAndStopsOnAFailedStep()
     {
-        string zip = Path.Combine(site.Dir, "given.zip"), empty = Path.Combine(site.Dir, "empty");
-        Directory.CreateDirectory(empty);
+        string zip = Path.Combine(site.Dir, "given.zip");
         using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
         {
             foreach (string n in new[] { "Crate/engine.py", "Other/outside.txt", "Crate/../escaped.txt" })
@@ -99,7 +105,7 @@ public class InstallerTests : IClassFixture<Site>
                     s.Write("def ear():\n    raise SystemExit('no model in this zip')\n");
         }
         string output;
-        int exit = site.Setup("--quiet --no-shortcuts --dir \"" + site.Root + "\" --zip \"" + zip + "\" --mirror " + new Uri(empty + "/").AbsoluteUri, out output);
+        int exit = site.Setup("--quiet --no-shortcuts --dir \"" + site.Root + "\" --zip \"" + zip + "\" --mirror " + site.Url("empty"), out output);
         Assert.Equal(1, exit);
         Assert.Contains("FAILED: A step did not finish. no model in this zip", output);
         Assert.Contains("no model in this zip", File.ReadAllText(Path.Combine(site.Root, "app", "engine.py")));
@@ -110,10 +116,8 @@ public class InstallerTests : IClassFixture<Site>
     [Fact]
     public void WindowShowsWhyTheInstallStopped()
     {
-        string empty = Path.Combine(site.Dir, "none");
-        Directory.CreateDirectory(empty);
         Program.Root = Path.Combine(site.Dir, "win");
-        Program.Mirror = new Uri(empty + "/").AbsoluteUri;
+        Program.Mirror = site.Url("empty");
         using (var w = new Win())
         {
             w.Show();
