@@ -55,7 +55,7 @@ internal static class Program
 
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
-        var w = new Win();
+        var w = new Win { Shortcuts = shortcuts };
         if (shot != null)
         {
             // Draw the window without showing it, to confirm it builds and fits.
@@ -222,6 +222,7 @@ class Win : Form
     ProgressBar bar;
     Button go;
     bool done, busy;
+    public bool Shortcuts = true;
 
     public Win()
     {
@@ -311,7 +312,7 @@ class Win : Form
         new Thread(delegate()
         {
             string err = null;
-            try { Program.Install(true); }
+            try { Program.Install(Shortcuts); }
             catch (Exception e) { err = e.Message; }
             try
             {
@@ -324,7 +325,7 @@ class Win : Form
                     {
                         done = true;
                         go.Text = "Open Crate";
-                        detail.Text = "A Crate icon is on your desktop.";
+                        detail.Text = Shortcuts ? "A Crate icon is on your desktop." : "";
                     }
                     else
                     {

@@ -133,6 +133,25 @@ public class InstallerTests : IClassFixture<Site>
     }
 
     [Fact]
+    public void WindowWithoutShortcutsFinishes()
+    {
+        Program.Root = Path.Combine(site.Dir, "win-quiet");
+        Program.Mirror = site.Url("site");
+        Environment.SetEnvironmentVariable("PIP_NO_INDEX", "1");
+        Environment.SetEnvironmentVariable("PIP_FIND_LINKS", Path.Combine(site.Dir, "site", "wheels"));
+        using (var w = new Win { Shortcuts = false })
+        {
+            w.Show();
+            var go = w.Controls.OfType<Button>().Single();
+            go.PerformClick();
+            Assert.True(Until(() => go.Enabled));
+            Assert.Equal("Open Crate", go.Text);
+            Assert.Equal("", w.Controls[4].Text);
+        }
+        Program.Mirror = null;
+    }
+
+    [Fact]
     public void OpenStartsTheAppThroughPythonw()
     {
         Program.Root = site.Root;
