@@ -12,6 +12,7 @@ public class Site : IDisposable
 {
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "crate-" + Guid.NewGuid().ToString("N"));
     public string Root { get { return Path.Combine(Dir, "inst"); } }
+    public string Wheels { get { return Path.Combine(Dir, "site", "wheels"); } }
     public readonly int Exit;
     public readonly string Out;
 
@@ -32,7 +33,7 @@ public class Site : IDisposable
 
     public int Setup(string args, out string output)
     {
-        return InstallerTests.Start(typeof(Program).Assembly.Location, args, out output, Path.Combine(Dir, "site", "wheels"));
+        return InstallerTests.Start(typeof(Program).Assembly.Location, args, out output, Wheels);
     }
 
     public void Dispose() { try { Directory.Delete(Dir, true); } catch { } }
@@ -138,7 +139,7 @@ public class InstallerTests : IClassFixture<Site>
         Program.Root = Path.Combine(site.Dir, "win-quiet");
         Program.Mirror = site.Url("site");
         Environment.SetEnvironmentVariable("PIP_NO_INDEX", "1");
-        Environment.SetEnvironmentVariable("PIP_FIND_LINKS", Path.Combine(site.Dir, "site", "wheels"));
+        Environment.SetEnvironmentVariable("PIP_FIND_LINKS", site.Wheels);
         using (var w = new Win { Shortcuts = false })
         {
             w.Show();
