@@ -234,7 +234,7 @@ class Win : Form
         BackColor = Void;
         ForeColor = Ink;
         AutoScaleMode = AutoScaleMode.None;
-        try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+        try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
         Controls.Add(Lab("CRATE INSTALLER", 32, 28, 496, 20, new Font("Consolas", 9.5f), Muted));
         Controls.Add(Lab("CRATE", 24, 44, 512, 92, new Font("Segoe UI Black", 54f), Ink));
